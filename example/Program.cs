@@ -2,8 +2,9 @@
 using UnityEngine;
 
 var world = new World(args.Length > 0 ? args[0] : Path.Combine(AppContext.BaseDirectory, "config"));
-Console.WriteLine("Hammer menu: " + string.Join(", ", world.Menu().Select(p => p.m_name)));
-var structure = world.Menu().FirstOrDefault(p => p.m_name.StartsWith("Structure: "));
+var menu = world.Menu();
+Console.WriteLine("Hammer menu: " + string.Join(", ", menu.Select(p => p.m_name)));
+var structure = menu.FirstOrDefault(p => p.m_name.StartsWith("Structure: "));
 if (structure == null) return;
 Console.WriteLine(structure.m_description);
 world.Player.m_inventory["Wood"] = 5;

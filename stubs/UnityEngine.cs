@@ -158,7 +158,11 @@ public struct Quaternion
 }
 
 public static class Mathf { public static float Abs(float f) => Math.Abs(f); }
-public static class Time { public static float unscaledTime => (float)(DateTime.Now - Process.GetCurrentProcess().StartTime).TotalSeconds; }
+public static class Time
+{
+    private static readonly Stopwatch Clock = Stopwatch.StartNew();
+    public static float unscaledTime => (float)Clock.Elapsed.TotalSeconds;
+}
 public struct Bounds { public Vector3 center, extents; }
 public class Collider : Behaviour
 {
