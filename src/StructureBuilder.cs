@@ -133,9 +133,9 @@ internal static class StructureBuilder
                 bool character = other.GetComponentInParent<Character>();
                 if (character || part.Piece.m_noClipping)
                 {
-                    var close = Physics.ComputePenetration(collider, collider.transform.position, collider.transform.rotation,
+                    var overlaps = Physics.ComputePenetration(collider, collider.transform.position, collider.transform.rotation,
                         other, other.transform.position, other.transform.rotation, out _, out var depth);
-                    if (close && depth > (character ? 0f : 0.2f))
+                    if (overlaps && depth > (character ? 0f : 0.2f))
                         throw new InvalidOperationException(character ? "A character is blocking part of the structure." : "Part of the structure clips an existing object.");
                 }
             }
